@@ -84,8 +84,8 @@ namespace Comport
                 Match matchVid = Regex.Match( strDevice_id, findVidPattern );
                 Match matchPid = Regex.Match( strDevice_id, findPidPattern );
 
-                string vidText = matchVid.Value.ToString();
-                string pidText = matchPid.Value.ToString();
+                string vidText = matchVid.Value;
+                string pidText = matchPid.Value;
 
                 string vid = Regex.Match( vidText, findEachPattern ).Value;
                 string pid = Regex.Match( pidText, findEachPattern ).Value;
@@ -105,8 +105,7 @@ namespace Comport
                                    select d;
 
             // return value
-            List<DevicePortDatas> ret = sortPortFullList.ToList();
-            return ret;
+            return sortPortFullList.ToList();
         }
 
         /// <summary>
@@ -214,8 +213,8 @@ namespace Comport
                 Match matchVid = Regex.Match( strDevice_id, findVidPattern );
                 Match matchPid = Regex.Match( strDevice_id, findPidPattern );
 
-                string vidText = matchVid.Value.ToString();
-                string pidText = matchPid.Value.ToString();
+                string vidText = matchVid.Value;
+                string pidText = matchPid.Value;
 
                 string vid = Regex.Match( vidText, findEachPattern ).Value;
                 string pid = Regex.Match( pidText, findEachPattern ).Value;
@@ -539,7 +538,6 @@ namespace Comport
     {
         public int Compare(object x, object y)
         {
-            int result = -1;
             string str1 = (string)x;
             string str2 = (string)y;
 
@@ -548,8 +546,7 @@ namespace Comport
                 return ( String.Compare( str1, str2 ) );
             }
 
-            result = str1.Length - str2.Length;
-            return result;
+            return str1.Length - str2.Length;
         }
     }
 }
