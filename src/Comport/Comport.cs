@@ -78,7 +78,7 @@ namespace Comport
                 var descript = managementObj.GetPropertyValue( "Description" );
 
                 // vid and pid
-                DevicePortDatas devices = new DevicePortDatas();
+                DevicePortDatas device = new DevicePortDatas();
                 string strDevice_id = device_id.ToString();
 
                 Match matchVid = Regex.Match( strDevice_id, findVidPattern );
@@ -91,12 +91,12 @@ namespace Comport
                 string pid = Regex.Match( pidText, findEachPattern ).Value;
                 
                 // add device list
-                devices.deviceFullName = nameStr;
-                devices.deviceDescription = descript.ToString();
-                devices.portName = matchComName.Value;
-                devices.vid = vid;
-                devices.pid = pid;
-                portFullList.Add( devices );
+                device.deviceFullName = nameStr;
+                device.deviceDescription = descript.ToString();
+                device.portName = matchComName.Value;
+                device.vid = vid;
+                device.pid = pid;
+                portFullList.Add( device );
             }//search
 
             //port num sort
@@ -267,16 +267,16 @@ namespace Comport
         static public string[] getComPortNames(ref Dictionary<string, string> devicesTable)
         {
             //found device
-            List<DevicePortDatas> d = getDeviceList();
+            List<DevicePortDatas> deviceList = getDeviceList();
             // return valiable
             var portNameDescriptionList = new List<string>();
 
             devicesTable.Clear();
 
-            foreach( DevicePortDatas dd in d )
+            foreach( DevicePortDatas d in deviceList )
             {
-                portNameDescriptionList.Add( dd.deviceFullName );
-                devicesTable.Add( dd.deviceFullName, dd.portName );
+                portNameDescriptionList.Add( d.deviceFullName );
+                devicesTable.Add( d.deviceFullName, d.portName );
             }
 
             return portNameDescriptionList.ToArray();
@@ -366,10 +366,10 @@ namespace Comport
                 try
                 {
                     //name
-                    string objectPath = null;
+                    string nameStr = null;
                     try
                     {
-                        objectPath = record.GetPropertyValue( "Name" ).ToString();
+                        nameStr = record.GetPropertyValue( "Name" ).ToString();
                     }
                     catch
                     {//none device
@@ -377,11 +377,11 @@ namespace Comport
                     }
 
                     //COMxxx
-                    if( regex.IsMatch( objectPath ) )
+                    if( regex.IsMatch( nameStr ) )
                     {
                         //get port.
                         string status = record.GetPropertyValue( "Status" ).ToString();
-                        string eachPort = GetComPortName( objectPath );
+                        string eachPort = GetComPortName( nameStr );
                         if( eachPort == string.Empty )
                         {
                             return GetSortedPortNames();
@@ -390,7 +390,7 @@ namespace Comport
                         //chekck port.
                         if( status == "OK" )
                         {
-                            portTable.Add( objectPath, eachPort );
+                            portTable.Add( nameStr, eachPort );
                         }
                         else
                         {
